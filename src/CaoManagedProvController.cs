@@ -14,6 +14,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AzureIoTService;
+using ORiN2.CAO.Provider.AzureIoT;
 
 using static CaoProv.Microsoft.AzureIoT.CErrorDefine;
 
