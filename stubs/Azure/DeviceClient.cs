@@ -20,8 +20,7 @@ namespace Microsoft.Azure.Devices.Client
         Amqp_WebSocket_Only,
         Amqp_Tcp_Only,
         Mqtt,
-        Mqtt_WebSocket_Only,
-        Mqtt_Tcp_Only
+        Mqtt_WebSocket_Only
     }
 
     public interface IAuthenticationMethod

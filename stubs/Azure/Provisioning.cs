@@ -11,23 +11,18 @@ namespace Microsoft.Azure.Devices.Provisioning.Client
 {
     public enum ProvisioningRegistrationStatusType
     {
-        Unassigned,
-        Assigning,
         Assigned,
-        Failed,
-        Disabled
+        Failed
     }
 
     public class DeviceRegistrationResult
     {
-        public string RegistrationId { get; private set; }
         public string DeviceId { get; private set; }
         public string AssignedHub { get; private set; }
         public ProvisioningRegistrationStatusType Status { get; private set; }
 
-        public DeviceRegistrationResult(string registrationId, string deviceId, string assignedHub, ProvisioningRegistrationStatusType status)
+        public DeviceRegistrationResult(string deviceId, string assignedHub, ProvisioningRegistrationStatusType status)
         {
-            RegistrationId = registrationId;
             DeviceId = deviceId;
             AssignedHub = assignedHub;
             Status = status;
@@ -58,7 +53,7 @@ namespace Microsoft.Azure.Devices.Provisioning.Client
             string assignedHub = ProvisioningService.Register(m_IdScope, m_Security.GetRegistrationID(),
                 symmetricKey != null ? symmetricKey.GetPrimaryKey() : null,
                 x509 != null ? x509.GetAuthenticationCertificate() : null, out deviceId);
-            return Task.FromResult(new DeviceRegistrationResult(m_Security.GetRegistrationID(), deviceId, assignedHub,
+            return Task.FromResult(new DeviceRegistrationResult(deviceId, assignedHub,
                 assignedHub != null ? ProvisioningRegistrationStatusType.Assigned : ProvisioningRegistrationStatusType.Failed));
         }
     }

@@ -10,7 +10,6 @@ namespace Microsoft.Azure.Devices.Shared
 {
     public enum TransportFallbackType
     {
-        TcpWithWebSocketFallback,
         WebSocketOnly,
         TcpOnly
     }
@@ -43,9 +42,14 @@ namespace Microsoft.Azure.Devices.Shared
                 return objectType == typeof(TwinCollection);
             }
 
+            public override bool CanRead
+            {
+                get { return false; }
+            }
+
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
-                return new TwinCollection(JObject.Load(reader).ToString());
+                throw new NotSupportedException();
             }
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
