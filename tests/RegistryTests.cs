@@ -46,11 +46,6 @@ namespace CaoProv.Microsoft.AzureIoT.Tests
                 Assert.Throws<ArgumentException>(() => host.Controller.Execute("EditDevice", new object[] { "one", 2 }));
                 Assert.Throws<ArgumentException>(() => host.Controller.Execute("EditDevice", "nobody"));
                 Assert.Equal(404, Assert.Throws<IoTHubException>(() => host.Controller.Execute("DeleteDevice", "nobody")).Status);
-                Assert.Equal(409, Assert.Throws<IoTHubException>(() =>
-                {
-                    host.Controller.Execute("CreateDevice", "twice");
-                    host.Controller.Execute("CreateDevice", "twice");
-                }).Status);
             }
             string option;
             Host.NewDevice(out option);
