@@ -206,11 +206,11 @@ namespace AzureIoTStandIn
             }
         }
 
-        public string[] GetDeviceIds()
+        public IoTHubDevice[] GetDevices()
         {
             lock (m_devices)
             {
-                return new List<string>(m_devices.Keys).ToArray();
+                return new List<IoTHubDevice>(m_devices.Values).ToArray();
             }
         }
 

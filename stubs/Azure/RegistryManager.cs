@@ -105,11 +105,11 @@ namespace Microsoft.Azure.Devices
         {
             OpenAsync();
             List<Device> devices = new List<Device>();
-            foreach (string deviceId in m_Hub.GetDeviceIds())
+            foreach (IoTHubDevice device in m_Hub.GetDevices())
             {
                 if (devices.Count < maxCount)
                 {
-                    devices.Add(Device.From(m_Hub.FindDevice(deviceId)));
+                    devices.Add(Device.From(device));
                 }
             }
             return Task.FromResult<IEnumerable<Device>>(devices);
