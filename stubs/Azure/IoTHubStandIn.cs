@@ -60,14 +60,17 @@ namespace AzureIoTStandIn
             m_CloudToDeviceCount.Release();
         }
 
+        /// <summary>A network round trip's time: a receive never answers on the caller's thread.</summary>
+        private static readonly TimeSpan RoundTrip = TimeSpan.FromMilliseconds(10);
+
         /// <summary>
         /// The next cloud-to-device message, waiting up to the timeout; null when none came. It
-        /// always completes later, as a network round trip does.
+        /// completes on the thread pool after a round trip, whatever the caller's context.
         /// </summary>
         internal async Task<Message> DequeueAsync(TimeSpan timeout)
         {
-            await Task.Yield();
-            if (!await m_CloudToDeviceCount.WaitAsync(timeout))
+            await Task.Delay(RoundTrip).ConfigureAwait(false);
+            if (!await m_CloudToDeviceCount.WaitAsync(timeout).ConfigureAwait(false))
             {
                 return null;
             }
