@@ -822,13 +822,15 @@ namespace CaoProv.Microsoft.AzureIoT
         private async void AsyncReceiveLoop()
         {
             string strMessageData;
+            // A new source is made on every start; calling ReceiveStart twice leaves two loops
+            // running with only the latest source stored in the field. Each loop checks and
+            // disposes its own source.
+            CancellationTokenSource vCancelSource = new CancellationTokenSource();
             try
             {
                 CErrorDefine.WriteLine("CAzureIoTHubDeviceClientCtrl:AsyncReceiveLoop Start", null, CErrorDefine.FlagLL.fllvDebug);
-                // A new source is made on every start; calling ReceiveStart twice leaves two loops
-                // running with only the latest source stored in the field.
-                _cancelSource = new CancellationTokenSource();
-                _cancelToken = _cancelSource.Token;
+                _cancelSource = vCancelSource;
+                _cancelToken = vCancelSource.Token;
 
                 Message receivedMessage = null;
                 FlagReceiveing = true;
@@ -837,7 +839,7 @@ namespace CaoProv.Microsoft.AzureIoT
                 // so a stop can wait up to one receive timeout.
                 while (FlagReceiveing)
                 {
-                    if (_cancelSource.IsCancellationRequested)
+                    if (vCancelSource.IsCancellationRequested)
                     {
                         CErrorDefine.WriteLine("CAzureIoTHubDeviceClientCtrl:AsyncReceiveLoop END", null, CErrorDefine.FlagLL.fllvDebug);
 
@@ -910,10 +912,10 @@ namespace CaoProv.Microsoft.AzureIoT
             finally
             {
                 // Runs on every exit, including cancellation, so after the loop ends ReceiveStop
-                // finds no source and does nothing. If Dispose already cleared the field, this
-                // line meets null.
-                _cancelSource.Dispose();
-                _cancelSource = null;
+                // finds no source and does nothing. The field is cleared only while it still holds
+                // this loop's source, not after Dispose or a later start replaced it.
+                vCancelSource.Dispose();
+                Interlocked.CompareExchange(ref _cancelSource, null, vCancelSource);
                 FlagReceiveing = false;
             }
         }

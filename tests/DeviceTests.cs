@@ -196,6 +196,42 @@ namespace CaoProv.Microsoft.AzureIoT.Tests
             Assert.Empty(host.Events);
         }
 
+        /// <summary>Runs posted work on the thread pool and keeps what an async void method lets escape.</summary>
+        private sealed class FaultRecordingContext : System.Threading.SynchronizationContext
+        {
+            public readonly List<Exception> Faults = new List<Exception>();
+
+            public override void Post(System.Threading.SendOrPostCallback callback, object state)
+            {
+                System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    SetSynchronizationContext(this);
+                    try { callback(state); }
+                    catch (Exception ex) { lock (Faults) Faults.Add(ex); }
+                });
+            }
+        }
+
+        [Fact]
+        public void DisposeWhileReceivingEndsTheLoopWithoutAnEscapingFault()
+        {
+            string option;
+            Host.NewDevice(out option, ",@EventDisable=TRUE");
+            using (Host host = new Host(option))
+            {
+                CAzureIoTHubDeviceClientCtrl client = host.Controller.m_clsDeviceClientCtrl;
+                var context = new FaultRecordingContext();
+                System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+                try { client.ReceiveStart(); }
+                finally { System.Threading.SynchronizationContext.SetSynchronizationContext(null); }
+                client.Dispose();
+                for (int i = 0; i < 100 && client.FlagReceiveing; i++) System.Threading.Thread.Sleep(50);
+                System.Threading.Thread.Sleep(200);
+                Assert.Empty(context.Faults);
+                Assert.False(client.FlagReceiveing);
+            }
+        }
+
         public static IEnumerable<object[]> RefusedOptions()
         {
             string option;
