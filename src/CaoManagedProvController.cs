@@ -521,9 +521,11 @@ namespace CaoProv.Microsoft.AzureIoT
                         switch (command)
                         {
                             case "CREATEDEVICE":
-                                // Unlike EDITDEVICE and DELETEDEVICE, the conversion result is
-                                // ignored here.
-                                _clsHelper.ChangeObjToStrArray(data, ref commandData);
+                                // A true result from the conversion is treated as invalid input.
+                                if (_clsHelper.ChangeObjToStrArray(data, ref commandData))
+                                {
+                                    throw new ArgumentException();
+                                }
                                 m_clsDeviceRegistCtrl.AddDeviceIdSync(commandData).Wait();
                                 break;
 
