@@ -672,6 +672,13 @@ namespace CaoProv.Microsoft.AzureIoT
                 CErrorDefine.WriteLine("PutMessageSync", vEx, CErrorDefine.FlagLL.fllvDebug);
                 throw vEx;
             }
+            finally
+            {
+                if (message != null)
+                {
+                    message.Dispose();
+                }
+            }
         }
         /// <summary>
         /// Blob転送(同期)
@@ -1082,7 +1089,7 @@ namespace CaoProv.Microsoft.AzureIoT
                 CErrorDefine.WriteLine("CAzureIoTHubDeviceClientCtrl:CloseAsync start", null, CErrorDefine.FlagLL.fllvDebug);
                 if (m_DeviceClient != null)
                 {
-                    m_DeviceClient.CloseAsync();
+                    m_DeviceClient.CloseAsync().Wait();
                 }
 
                 CErrorDefine.WriteLine("CAzureIoTHubDeviceClientCtrl:CloseAsync end", null, CErrorDefine.FlagLL.fllvDebug);

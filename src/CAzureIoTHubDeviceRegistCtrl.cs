@@ -223,7 +223,7 @@ namespace AzureIoTService
                 WriteLine("CAzureIoTHubDeviceRegistCtrl:CloseAsync");
                 if (m_RegistryManager != null)
                 {
-                    m_RegistryManager.CloseAsync();
+                    m_RegistryManager.CloseAsync().Wait();
                 }
             }
             catch (Exception vEx)

@@ -55,7 +55,7 @@ namespace Microsoft.Azure.Devices.Client
 
     public delegate Task DesiredPropertyUpdateCallback(TwinCollection desiredProperties, object userContext);
 
-    public class Message
+    public class Message : IDisposable
     {
         private readonly byte[] m_Body;
 
@@ -71,6 +71,11 @@ namespace Microsoft.Azure.Devices.Client
         public byte[] GetBytes()
         {
             return (byte[])m_Body.Clone();
+        }
+
+        /// <summary>The body is a byte array, so there is nothing to release.</summary>
+        public void Dispose()
+        {
         }
     }
 
