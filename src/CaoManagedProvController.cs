@@ -386,12 +386,12 @@ namespace CaoProv.Microsoft.AzureIoT
         /// </summary>
         /// <param name="bstrReceiveMessage">受信メッセージ</param>
         /// <param name="strDescription">メッセージ内容の説明</param>
-        public void ReceiveDeviceClient(string bstrReceiveMessage,DateTime date, int nNum = 1,string strDescription=null)
+        public void ReceiveDeviceClient(string bstrReceiveMessage,DateTime date, int nNum = MethodType.ReceiveD2C,string strDescription=null)
         {
             try
             {
                 WriteLine("CaoManagedProvController:ReceiveDeviceClient", null, FlagLL.fllvDebug);
-                if (nNum == 1)
+                if (nNum == MethodType.ReceiveD2C)
                 {
                     if (FlagEventDisable)
                         return;
@@ -424,7 +424,7 @@ namespace CaoProv.Microsoft.AzureIoT
                     // Polls every 10 ms up to 2000 times, so shutdown waits at most about 20
                     // seconds for receiving to stop.
                     while (m_clsDeviceClientCtrl.FlagReceiveing && intWaitCount < 2000) { Thread.Sleep(10); intWaitCount++; }
-                    m_clsDeviceClientCtrl.CloseAsync(); ;
+                    m_clsDeviceClientCtrl.CloseAsync();
                     m_clsDeviceClientCtrl.Dispose();
                     m_clsDeviceClientCtrl = null;
                 }
@@ -628,8 +628,7 @@ namespace CaoProv.Microsoft.AzureIoT
         }
 
         /// <summary>
-        /// Lists controller-level names; ParentObject value 0 is compared numerically, and the "*"
-        /// wildcard is excluded.
+        /// Lists controller-level names; the "*" wildcard is excluded.
         /// </summary>
         public override object get_VariableNames(string bstrOption)
         {
@@ -641,7 +640,7 @@ namespace CaoProv.Microsoft.AzureIoT
 
                 foreach (SystemVariableInfo info in systemVariableMap.Keys)
                 {
-                    if ((int)info.ParentObject == 0)
+                    if (info.ParentObject == ParentObjectType.Controller)
                     {
                         names.Add(info.Name);
                     }
@@ -649,7 +648,7 @@ namespace CaoProv.Microsoft.AzureIoT
 
                 foreach (UserVariableInfo info in userVariableMap.Keys)
                 {
-                    if ((int)info.ParentObject == 0 && !info.Name.ToUpper().Equals("*"))
+                    if (info.ParentObject == ParentObjectType.Controller && !info.Name.ToUpper().Equals("*"))
                     {
                         names.Add(info.Name);
                     }
