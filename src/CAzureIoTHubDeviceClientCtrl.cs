@@ -880,7 +880,7 @@ namespace CaoProv.Microsoft.AzureIoT
                         // the controller throws, the message is already removed from the hub and
                         // the loop ends in the catch below.
                         await m_DeviceClient.CompleteAsync(receivedMessage);
-                        m_MainThreadController.ReceiveDeviceClient(strMessageData, convertedDt, MethodType.ReceiveD2C, null);
+                        m_MainThreadController.ReceiveDeviceClient(strMessageData, convertedDt, MethodType.ReceiveC2D, null);
 
                     }
                     //HttpだとWait・・・する
@@ -900,21 +900,21 @@ namespace CaoProv.Microsoft.AzureIoT
                 CErrorDefine.WriteLine("ReceiveLoop", vEx, CErrorDefine.FlagLL.fllvDebug);
                 m_ErrorState = ErrorState.ObjectDisposedException;
                 strMessageData = "Reception process is aborted:" + vEx.Message;
-                m_MainThreadController.ReceiveDeviceClient(strMessageData, DateTime.Now, MethodType.ReceiveD2C, null);
+                m_MainThreadController.ReceiveDeviceClient(strMessageData, DateTime.Now, MethodType.ReceiveC2D, null);
             }
             catch (ArgumentException vEx)
             {
                 CErrorDefine.WriteLine("ReceiveLoop", vEx, CErrorDefine.FlagLL.fllvDebug);
                 m_ErrorState = ErrorState.ArgumentException;
                 strMessageData = "Reception process is aborted:" + vEx.Message;
-                m_MainThreadController.ReceiveDeviceClient(strMessageData, DateTime.Now, MethodType.ReceiveD2C, null);
+                m_MainThreadController.ReceiveDeviceClient(strMessageData, DateTime.Now, MethodType.ReceiveC2D, null);
 
             }
             catch (Exception vEx)
             {
                 CErrorDefine.WriteLine("ReceiveLoop", vEx, CErrorDefine.FlagLL.fllvDebug);
                 strMessageData = "Reception process is aborted:" + vEx.Message;
-                m_MainThreadController.ReceiveDeviceClient(strMessageData, DateTime.Now, MethodType.ReceiveD2C, null);
+                m_MainThreadController.ReceiveDeviceClient(strMessageData, DateTime.Now, MethodType.ReceiveC2D, null);
             }
             finally
             {
@@ -956,7 +956,7 @@ namespace CaoProv.Microsoft.AzureIoT
                     DateTime localDt = receivedMessage.EnqueuedTimeUtc;
                     DateTime convertedDt = System.TimeZoneInfo.ConvertTimeFromUtc(localDt, System.TimeZoneInfo.Local);
                     await m_DeviceClient.CompleteAsync(receivedMessage);
-                    m_MainThreadController.ReceiveDeviceClient(strMessageData, convertedDt, MethodType.ReceiveD2C, null);
+                    m_MainThreadController.ReceiveDeviceClient(strMessageData, convertedDt, MethodType.ReceiveC2D, null);
                     return;
                 }
                 return; 

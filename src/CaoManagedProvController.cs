@@ -386,12 +386,12 @@ namespace CaoProv.Microsoft.AzureIoT
         /// </summary>
         /// <param name="bstrReceiveMessage">受信メッセージ</param>
         /// <param name="strDescription">メッセージ内容の説明</param>
-        public void ReceiveDeviceClient(string bstrReceiveMessage,DateTime date, int nNum = MethodType.ReceiveD2C,string strDescription=null)
+        public void ReceiveDeviceClient(string bstrReceiveMessage,DateTime date, int nNum = MethodType.ReceiveC2D,string strDescription=null)
         {
             try
             {
                 WriteLine("CaoManagedProvController:ReceiveDeviceClient", null, FlagLL.fllvDebug);
-                if (nNum == MethodType.ReceiveD2C)
+                if (nNum == MethodType.ReceiveC2D)
                 {
                     if (FlagEventDisable)
                         return;

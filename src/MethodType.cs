@@ -6,7 +6,7 @@ namespace CaoProv.Microsoft.AzureIoT
     public static class MethodType
     {
         /// <summary>C2Dメッセージ受信(@EventDisableで破棄)</summary>
-        public const int ReceiveD2C = 1;
+        public const int ReceiveC2D = 1;
         /// <summary>ダイレクトメソッド呼び出し</summary>
         public const int MethodDirect = 2;
         /// <summary>デザイアードプロパティ更新</summary>
