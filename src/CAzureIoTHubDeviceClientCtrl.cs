@@ -152,7 +152,7 @@ namespace CaoProv.Microsoft.AzureIoT
                 System.Reflection.Assembly vSystemAssy = System.Reflection.Assembly.LoadFrom(System.IO.Path.Combine(strDllDir, strDllName));
 
 
-                CErrorDefine.WriteLine(string.Format("CAzureIoTHubDeviceRegistCtrl:OnAssemblyResolve: DLL Load", System.Array.Empty<object>()), null, CErrorDefine.FlagLL.fllvDebug);
+                CErrorDefine.WriteLine("CAzureIoTHubDeviceRegistCtrl:OnAssemblyResolve: DLL Load", null, CErrorDefine.FlagLL.fllvDebug);
 
                 return vSystemAssy;
             }
@@ -727,7 +727,7 @@ namespace CaoProv.Microsoft.AzureIoT
             {
                 if (value is string vVal)
                 {
-                    TwinCollection reportedProperties = new TwinCollection(value.ToString());
+                    TwinCollection reportedProperties = new TwinCollection(vVal);
                     await m_DeviceClient.UpdateReportedPropertiesAsync(reportedProperties);
                     return;
                     
@@ -871,10 +871,10 @@ namespace CaoProv.Microsoft.AzureIoT
                         strMessageData = System.Text.Encoding.UTF8.GetString(receivedMessage.GetBytes());
                         // The enqueued time comes as UTC and is converted to local time before it
                         // is handed on; for example 03:00 UTC becomes 12:00 at UTC+9.
-                        DateTime localDt = receivedMessage.EnqueuedTimeUtc;
+                        DateTime utcDt = receivedMessage.EnqueuedTimeUtc;
                         TimeZoneInfo tz = System.TimeZoneInfo.Local;
 
-                        DateTime convertedDt = System.TimeZoneInfo.ConvertTimeFromUtc(localDt, tz);
+                        DateTime convertedDt = System.TimeZoneInfo.ConvertTimeFromUtc(utcDt, tz);
 
                         // The message is completed before it is handed to the controller, so if
                         // the controller throws, the message is already removed from the hub and
@@ -953,8 +953,8 @@ namespace CaoProv.Microsoft.AzureIoT
                 if (receivedMessage != null)
                 {
                     String strMessageData = System.Text.Encoding.UTF8.GetString(receivedMessage.GetBytes());
-                    DateTime localDt = receivedMessage.EnqueuedTimeUtc;
-                    DateTime convertedDt = System.TimeZoneInfo.ConvertTimeFromUtc(localDt, System.TimeZoneInfo.Local);
+                    DateTime utcDt = receivedMessage.EnqueuedTimeUtc;
+                    DateTime convertedDt = System.TimeZoneInfo.ConvertTimeFromUtc(utcDt, System.TimeZoneInfo.Local);
                     await m_DeviceClient.CompleteAsync(receivedMessage);
                     m_MainThreadController.ReceiveDeviceClient(strMessageData, convertedDt, MethodType.ReceiveC2D, null);
                     return;
