@@ -17,8 +17,6 @@ using Microsoft.Azure.Devices.Client;
 using Microsoft.Azure.Devices.Client.Exceptions;
 
 // ORiN2参照用
-using System.IO;
-using System.Runtime.InteropServices;
 using ORiN2.CAO.Provider.AzureIoT;
 using ORiN2.ManagedCaoProvBase;
 using ORiN2.CAO.Provider.Utility;
@@ -427,7 +425,6 @@ namespace CaoProv.Microsoft.AzureIoT
             try
             {
                 UserVariableInfo variableInfo = GetUserVariableInfo();
-                string strVarUpper = variableInfo.Name.ToUpper();
                 bool bValid = false;
 
                 switch (variableInfo.ParentObject)
@@ -534,7 +531,6 @@ namespace CaoProv.Microsoft.AzureIoT
         private void PutSystemVariableValue(object value)
         {
             SystemVariableInfo variableInfo = GetSystemVariableInfo();
-            string strVarUpper = variableInfo.Name.ToUpper();
             bool bValid = false;
 
             // コントローラー変数情報はPUTできません
@@ -588,7 +584,6 @@ namespace CaoProv.Microsoft.AzureIoT
             try
             {
                 UserVariableInfo variableInfo = GetUserVariableInfo();
-                string strVarUpper = variableInfo.Name.ToUpper();
                 bool bValid = false;
 
                 switch (variableInfo.ParentObject)
@@ -624,18 +619,19 @@ namespace CaoProv.Microsoft.AzureIoT
                                     {
                                         throw new System.ArgumentException();
                                     }
-                                    // The first element is the file name; a second element, if
-                                    // present, is the text, otherwise an empty file is uploaded.
-                                    // Elements past the second are ignored.
+                                    // The first element is the file path; a second element, if
+                                    // present, is the blob name or a folder ending in / or \,
+                                    // otherwise the file's own name is used. Elements past the
+                                    // second are ignored.
                                     string fileName = list[0];
-                                    string fileText = "";
+                                    string blobName = "";
                                     if ( list.Count > 1 )
                                     {
-                                        fileText = list[1];
+                                        blobName = list[1];
                                     }
 
                                     CErrorDefine.WriteLine("CAzureIoTHubDeviceClientCtrl:PutBlobStorageSync Start", null, CErrorDefine.FlagLL.fllvDebug);
-                                    _clsProvCtrl.m_clsDeviceClientCtrl.PutBlobStorageSync(fileName, fileText).Wait();
+                                    _clsProvCtrl.m_clsDeviceClientCtrl.PutBlobStorageSync(fileName, blobName).Wait();
                                     CErrorDefine.WriteLine("CAzureIoTHubDeviceClientCtrl:PutBlobStorageSync Complete", null, CErrorDefine.FlagLL.fllvDebug);
                                 }
                                 else
